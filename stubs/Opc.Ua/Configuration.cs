@@ -13,8 +13,6 @@ namespace Opc.Ua
 
     public class ApplicationConfiguration
     {
-        public string ApplicationName { get; set; }
-        public ApplicationType ApplicationType { get; set; }
         public SecurityConfiguration SecurityConfiguration { get; set; }
     }
 
@@ -40,11 +38,9 @@ namespace Opc.Ua
         public ConfiguredEndpoint(object collection, EndpointDescription description, EndpointConfiguration configuration)
         {
             Description = description;
-            Configuration = configuration;
         }
 
         public EndpointDescription Description { get; }
-        public EndpointConfiguration Configuration { get; }
     }
 }
 
@@ -71,12 +67,7 @@ namespace Opc.Ua.Configuration
                 if (root.Name.LocalName != "ApplicationConfiguration" || security == null || string.IsNullOrEmpty(name))
                     throw new FormatException("Not an ApplicationConfiguration with an ApplicationName and a SecurityConfiguration: " + filePath);
 
-                return new ApplicationConfiguration
-                {
-                    ApplicationName = name,
-                    ApplicationType = applicationType,
-                    SecurityConfiguration = new SecurityConfiguration(),
-                };
+                return new ApplicationConfiguration { SecurityConfiguration = new SecurityConfiguration() };
             }
             catch (Exception error)
             {
