@@ -77,15 +77,16 @@ namespace Opc.Ua
         {
             if (!nodes.TryGetValue(item.NodeId, out var node))
                 return new DataValue { StatusCode = new StatusCode(StatusCodes.BadNodeIdUnknown) };
-            if (node.NodeClass != NodeClass.Variable)
-                return new DataValue { StatusCode = new StatusCode(StatusCodes.BadAttributeIdInvalid) };
-            switch (item.AttributeId)
+            if (node.NodeClass == NodeClass.Variable)
             {
-                case Attributes.Value: return new DataValue { Value = node.Value };
-                case Attributes.DataType: return new DataValue { Value = node.DataType };
-                case Attributes.ValueRank: return new DataValue { Value = node.ValueRank };
-                default: return new DataValue { StatusCode = new StatusCode(StatusCodes.BadAttributeIdInvalid) };
+                switch (item.AttributeId)
+                {
+                    case Attributes.Value: return new DataValue { Value = node.Value };
+                    case Attributes.DataType: return new DataValue { Value = node.DataType };
+                    case Attributes.ValueRank: return new DataValue { Value = node.ValueRank };
+                }
             }
+            return new DataValue { StatusCode = new StatusCode(StatusCodes.BadAttributeIdInvalid) };
         }
 
         internal StatusCode Write(WriteValue item)
@@ -94,9 +95,10 @@ namespace Opc.Ua
                 return new StatusCode(StatusCodes.BadNodeIdUnknown);
             if (node.NodeClass != NodeClass.Variable || item.AttributeId != Attributes.Value)
                 return new StatusCode(StatusCodes.BadNotWritable);
+            var type = Types[node.DataType];
             var given = item.Value.Value?.GetType();
-            var scalar = given == Types[node.DataType];
-            var array = given == Types[node.DataType].MakeArrayType();
+            var scalar = given == type;
+            var array = given == type.MakeArrayType();
             if (!(node.ValueRank >= 0 ? array : node.ValueRank == ValueRanks.Scalar ? scalar : scalar || array))
                 return new StatusCode(StatusCodes.BadTypeMismatch);
             node.Value = item.Value.Value;
