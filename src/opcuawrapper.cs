@@ -382,8 +382,8 @@ namespace SumoOpc
                 return (new WrapperError("Application configuration error."), null);
             }
 
-            appConfig.SecurityConfiguration.RejectSHA1SignedCertificates = false;
-            appConfig.SecurityConfiguration.MinimumCertificateKeySize = 1024;
+            appConfig.SecurityConfiguration.RejectSHA1SignedCertificates = true;
+            appConfig.SecurityConfiguration.MinimumCertificateKeySize = 2048;
 
             var selectedEndpoint = new EndpointDescription(serverUrl)
             {
@@ -445,8 +445,12 @@ namespace SumoOpc
             };
 
             var allNodes = new List<NodeInfo>();
+            var ancestors = new HashSet<NodeId>();
             void browse_rec(NodeInfo currentNode)
             {
+                if (!ancestors.Add(currentNode.Id))
+                    return;
+
                 if (!string.IsNullOrEmpty(currentNode.Path))
                 {
                     allNodes.Add(currentNode);
@@ -470,6 +474,7 @@ namespace SumoOpc
                         Id = (NodeId)node.NodeId,
                         NodeClass = node.NodeClass,
                         DataType = DataType.Invalid,
+                        ValueRank = ValueRanks.Any,
                     };
 
                     if (string.IsNullOrEmpty(currentNode.Path))
@@ -483,6 +488,8 @@ namespace SumoOpc
 
                     browse_rec(newInfo);
                 }
+
+                ancestors.Remove(currentNode.Id);
             }
 
             browseInfo.Unbrowsable = new List<string>();
@@ -572,18 +579,25 @@ namespace SumoOpc
 
         private static void RawRead(WrapperInstance winst, OpcInfo opcInfo)
         {
+            var positions = new List<int>(opcInfo.Identifiers.Length);
             ReadValueIdCollection build_nodes_for_value_query()
             {
                 var query_nodes = new ReadValueIdCollection(opcInfo.Identifiers.Length);
-                foreach (var id in opcInfo.Identifiers)
+                for (int i = 0; i < opcInfo.Identifiers.Length; i++)
                 {
+                    var id = opcInfo.Identifiers[i];
                     if (winst.BrowseData.TryGetValue(id, out var browseInfo))
                     {
+                        positions.Add(i);
                         query_nodes.Add(new ReadValueId
                         {
                             NodeId = browseInfo.Id,
                             AttributeId = Attributes.Value,
                         });
+                    }
+                    else
+                    {
+                        opcInfo.StatusCodes[i] = StatusCodes.BadNodeIdUnknown;
                     }
                 }
 
@@ -600,13 +614,14 @@ namespace SumoOpc
 
             for (int i = 0; i < results.Count; i++)
             {
-                opcInfo.Values[i] = results[i].Value;
-                opcInfo.StatusCodes[i] = results[i].StatusCode.Code;
+                opcInfo.Values[positions[i]] = results[i].Value;
+                opcInfo.StatusCodes[positions[i]] = results[i].StatusCode.Code;
             }
         }
 
         private static void RawWrite(WrapperInstance winst, OpcInfo opcInfo)
         {
+            var positions = new List<int>(opcInfo.Identifiers.Length);
             WriteValueCollection build_nodes_for_value_write()
             {
                 var query_nodes = new WriteValueCollection(opcInfo.Identifiers.Length);
@@ -615,6 +630,7 @@ namespace SumoOpc
                     var id = opcInfo.Identifiers[i];
                     if (winst.BrowseData.TryGetValue(id, out var browseInfo))
                     {
+                        positions.Add(i);
                         query_nodes.Add(new WriteValue
                         {
                             NodeId = browseInfo.Id,
@@ -624,6 +640,10 @@ namespace SumoOpc
                                 Value = opcInfo.Values[i]
                             }
                         });
+                    }
+                    else
+                    {
+                        opcInfo.StatusCodes[i] = StatusCodes.BadNodeIdUnknown;
                     }
                 }
 
@@ -638,7 +658,7 @@ namespace SumoOpc
 
             for (int i = 0; i < results.Count; i++)
             {
-                opcInfo.StatusCodes[i] = results[i].Code;
+                opcInfo.StatusCodes[positions[i]] = results[i].Code;
             }
         }
         #endregion

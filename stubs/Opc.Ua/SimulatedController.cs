@@ -63,6 +63,10 @@ namespace Opc.Ua
             node.Value = value;
         }
 
+        /// <summary>Adds a hierarchical reference from the node at one path to the node at another, which may close a cycle.</summary>
+        public void AddReference(string sourcePath, string targetPath) =>
+            nodes[new NodeId(sourcePath, 2)].Children.Add(nodes[new NodeId(targetPath, 2)]);
+
         internal ReferenceDescriptionCollection Browse(NodeId nodeId)
         {
             if (!nodes.TryGetValue(nodeId, out var node))

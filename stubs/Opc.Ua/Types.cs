@@ -78,7 +78,7 @@ namespace Opc.Ua
     public enum MessageSecurityMode { None = 1 }
     public enum ApplicationType { Client = 1 }
 
-    internal static class StatusCodes
+    public static class StatusCodes
     {
         public const uint Good = 0;
         public const uint BadServerNotConnected = 0x800D0000;

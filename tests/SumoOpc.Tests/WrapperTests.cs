@@ -90,6 +90,7 @@ public class WrapperTests
         Assert.Equal(new[] { DataType.Double, DataType.Int32, DataType.Boolean }, info.DataTypes.Skip(1).Take(3));
         Assert.Equal((DataType.Single, true), (info.DataTypes[5], info.ArrayFlags[5]));
         Assert.Equal((DataType.String, false), (info.DataTypes[6], info.ArrayFlags[6]));
+        Assert.Equal((DataType.Invalid, false), (info.DataTypes[0], info.ArrayFlags[0]));
         Assert.Empty(info.Unbrowsable);
 
         (err, info) = winst.Browse("Robot.Arm");
@@ -99,6 +100,13 @@ public class WrapperTests
         Assert.Null(err);
         Assert.Empty(info.Identifiers);
         Assert.StartsWith("BadNodeIdUnknown", Assert.Single(info.Unbrowsable));
+
+        var loop = new SimulatedController("opc.tcp://localhost:4840/loop");
+        loop.AddVariable("Line.Robot.Speed", DataTypeIds.Double, ValueRanks.Scalar, 1.5);
+        loop.AddReference("Line.Robot", "Line");
+        (err, winst) = OpcUaWrapper.Connect(ConfigFile, "opc.tcp://localhost:4840/loop");
+        (err, info) = winst.Browse(null);
+        Assert.Equal(new[] { "Line", "Line.Robot", "Line.Robot.Speed" }, info.Identifiers);
     }
 
     [Fact]
@@ -106,10 +114,10 @@ public class WrapperTests
     {
         var winst = ConnectToCell("read");
         winst.Browse(null);
-        var info = Info("Robot.Speed", "Cell", "Robot.Arm.Joints", "Robot");
+        var info = Info("Robot.Speed", "Gripper", "Cell", "Robot.Arm.Joints", "Robot");
         Assert.Null(winst.Read(info));
-        Assert.Equal(new object[] { 1.5, "A1", new float[] { 0.5f, 1f }, null }, info.Values);
-        Assert.Equal(new uint[] { 0, 0, 0, 0x80350000 }, info.StatusCodes);
+        Assert.Equal(new object[] { 1.5, null, "A1", new float[] { 0.5f, 1f }, null }, info.Values);
+        Assert.Equal(new uint[] { 0, 0x80340000, 0, 0, 0x80350000 }, info.StatusCodes);
     }
 
     [Fact]
@@ -117,17 +125,18 @@ public class WrapperTests
     {
         var winst = ConnectToCell("write");
         winst.Browse(null);
-        var info = Info("Robot.Speed", "Robot.Count", "Robot");
-        info.Values = new object[] { 2.5, "seven", 1 };
+        var info = Info("Robot.Speed", "Gripper", "Robot.Count", "Robot");
+        info.Values = new object[] { 2.5, 1.0, "seven", 1 };
         Assert.Null(winst.Write(info));
         Assert.Equal(0u, info.StatusCodes[0]);
-        Assert.True(OpcUaWrapper.IsBadStatus(info.StatusCodes[1]));
-        Assert.Equal("BadTypeMismatch", OpcUaWrapper.StatusText(info.StatusCodes[1]));
-        Assert.Equal("BadNotWritable", OpcUaWrapper.StatusText(info.StatusCodes[2]));
+        Assert.Equal("BadNodeIdUnknown", OpcUaWrapper.StatusText(info.StatusCodes[1]));
+        Assert.True(OpcUaWrapper.IsBadStatus(info.StatusCodes[2]));
+        Assert.Equal("BadTypeMismatch", OpcUaWrapper.StatusText(info.StatusCodes[2]));
+        Assert.Equal("BadNotWritable", OpcUaWrapper.StatusText(info.StatusCodes[3]));
         Assert.False(OpcUaWrapper.IsBadStatus(0));
 
         winst.Read(info);
-        Assert.Equal(new object[] { 2.5, 7, null }, info.Values);
+        Assert.Equal(new object[] { 2.5, 1.0, 7, null }, info.Values);
     }
 
     [Fact]
