@@ -535,9 +535,9 @@ namespace SumoOpc
                 }
             }
 
-            foreach (var nodeInfo in query_nodes)
+            foreach (var query_node in query_nodes)
             {
-                nodeInfo.AttributeId = Attributes.ValueRank;
+                query_node.AttributeId = Attributes.ValueRank;
             }
 
             winst.Session.Read(
@@ -586,12 +586,12 @@ namespace SumoOpc
                 for (int i = 0; i < opcInfo.Identifiers.Length; i++)
                 {
                     var id = opcInfo.Identifiers[i];
-                    if (winst.BrowseData.TryGetValue(id, out var browseInfo))
+                    if (winst.BrowseData.TryGetValue(id, out var nodeInfo))
                     {
                         positions.Add(i);
                         query_nodes.Add(new ReadValueId
                         {
-                            NodeId = browseInfo.Id,
+                            NodeId = nodeInfo.Id,
                             AttributeId = Attributes.Value,
                         });
                     }
@@ -628,12 +628,12 @@ namespace SumoOpc
                 for (int i = 0; i < opcInfo.Identifiers.Length; i++)
                 {
                     var id = opcInfo.Identifiers[i];
-                    if (winst.BrowseData.TryGetValue(id, out var browseInfo))
+                    if (winst.BrowseData.TryGetValue(id, out var nodeInfo))
                     {
                         positions.Add(i);
                         query_nodes.Add(new WriteValue
                         {
-                            NodeId = browseInfo.Id,
+                            NodeId = nodeInfo.Id,
                             AttributeId = Attributes.Value,
                             Value =
                             {
