@@ -81,7 +81,7 @@ namespace SumoOpc
         /// Whether this node is an array or a scalar value. Will be -1 in the case of scalars; 0 or greater in the case of arrays.
         /// </summary>
         public int ValueRank;
-        public bool IsScalar => (ValueRank == -1);
+        public bool IsScalar => ValueRank == ValueRanks.Scalar;
 
         public override string ToString()
         {
@@ -404,12 +404,10 @@ namespace SumoOpc
                 null
             ).Result;
 
-            var wrap = new WrapperInstance 
-            { 
-                Session = session 
-            };
-
-            return (null, wrap);
+            return (null, new WrapperInstance
+            {
+                Session = session
+            });
         }
 
         private static BrowseInfo RawBrowse(WrapperInstance winst, string identifier)
