@@ -1,4 +1,4 @@
-// Runs every job of SumoOpc against the simulated controller of stubs/Opc.Ua, since no real controller can be had here.
+// Runs every public call of SumoOpc against the simulated controller of stubs/Opc.Ua, since no real controller can be had here.
 using System;
 using System.IO;
 using System.Linq;
